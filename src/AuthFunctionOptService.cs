@@ -259,7 +259,7 @@ namespace VALRELIO.Auth.Service
         /// group.
         /// </summary>
         private void addRoleGroupOptInfo(RelationItem rginfo, AuthorizeInfos infos, OptType optType, bool isExtend) {
-            ConstructKeys keys = ConstructKeys.getConstructKeys(rginfo.ObjectId, AuthorizationObjectType.Group, functionInfo);
+            ConstructKeys keys = ConstructKeys.getConstructKeys(rginfo.ObjectId, AuthorizationObjectType.RoleGroup, functionInfo);
             OptRuleInfo info = null;
             if (isExtend) {
                 info = getOptRuleExtendInfo(keys.OptRuleKey + "|" + ((int)optType));

@@ -85,7 +85,7 @@ namespace VALRELIO.Auth.Service
                     AuthInheritanceItems items = authItemsDict[orgUserInfo.GetItemById(optinfo.ObjectId, OrgObjectType.Role).OwnerChains[0]];
                     return AuthInheritanceAviable(optinfo, items);
                    
-                case AuthorizationObjectType.Group:
+                case AuthorizationObjectType.RoleGroup:
                     // The lookup runs before the isUserAdded check, so a group outside the user's
                     // items throws even when the rule would be refused.
                     AuthInheritanceItem grpitem = authItemDict[orgUserInfo.GetItemById(optinfo.ObjectId, OrgObjectType.RoleGroup)];
@@ -290,7 +290,7 @@ namespace VALRELIO.Auth.Service
         internal AuthInheritanceItem(RelationItem orgitem)
         {
             OrgItem = orgitem;
-            ObjType = orgitem.ObjType;
+            ObjType = (AuthorizationObjectType)orgitem.ObjType;
             // Items start forbidden and are opened only by an active rule with Extend.
             Forbidden = true;
         }

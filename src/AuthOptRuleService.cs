@@ -231,7 +231,7 @@ namespace VALRELIO.Auth.Service
                 while (dr.Read())
                 {
                     OptRuleInfo info = new OptRuleInfo();
-                    info.Type = dr["opttype"].ToString().Trim().Equals("opt") ? OptType.功能项 : OptType.资源权限;
+                    info.Type = dr["opttype"].ToString().Trim().Equals("opt") ? OptType.Opt : OptType.Res;
                     info.ObjectId = dr["F_OBJECT_ID"].ToString();
                     info.ObjectType = (AuthorizationObjectType)int.Parse((dr["F_OBJECT_TYPE"].ToString()));
                     info.OptRuleXml = dr["F_OPT_RULE"].ToString();

@@ -16,6 +16,10 @@ namespace VALRELIO.Auth.Service
         /// <summary>
         /// 无权限
         /// </summary>
-        NoPermission = 3
+        NoPermission = 3,
+        /// <summary>
+        /// 受限条件之外追加无限制
+        /// </summary>
+        AppendUnlimited = 4
     }
 }

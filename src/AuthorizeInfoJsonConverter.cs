@@ -48,6 +48,8 @@ namespace VALRELIO.Auth.Service
                 string str2 = dictionary["Permission"].ToString();
                 info.permission = ((str2 == "1") || (str2.ToLower() == "true")) ? true : false;
                 info.typename = dictionary["TypeName"].ToString();
+                ArrayList visables = dictionary.ContainsKey("VisablePropertys") ? dictionary["VisablePropertys"] as ArrayList : null;
+                if (visables != null) info.visablepropertys = new List<string>((string[])visables.ToArray(typeof(string)));
                 Dictionary<string, object> listDict = (Dictionary<string, object>)dictionary["Conditions"];
                 info.conditions = this.getAuthGroup(listDict, null, info);
                 return info;

@@ -79,7 +79,8 @@ namespace VALRELIO.Runtime.DataService
             sql = Regex.Replace(sql, @"\bDELETE\s+(?!FROM\b)", "DELETE FROM ", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bdbo\.", "", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bEND\s*;", "END IF;", RegexOptions.IgnoreCase);
-            return "BEGIN NOT ATOMIC\n" + sql + "\nEND";
+            sql = sql.TrimEnd();
+            return "BEGIN NOT ATOMIC\n" + sql + (sql.EndsWith(";") ? "" : ";") + "\nEND";
         }
     }
 }

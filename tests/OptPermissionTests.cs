@@ -17,6 +17,11 @@ namespace VALRELIO.Auth.Service.Tests
 
         public OptPermissionTests()
         {
+            Seed();
+        }
+
+        internal static void Seed()
+        {
             TestData.Clear();
             AuthCache.SetDataSource("valrelio_org");
             RegistrationScriptTests.Run(RegAuthItemServiceProxy.GetRegFunctionScript(RegistrationScriptTests.TwoItems()).ToString());

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using VALRELIO.Auth.Core.Cache;
 using VALRELIO.Runtime.Common;
 using Xunit;
@@ -10,7 +11,7 @@ namespace VALRELIO.Auth.Service.Tests
         const string OrderRuleXml = @"<root type=""Demo.Order""><node><node type=""condition"">
   <node><leaf><attr type=""Demo.Order.Amount"" /><op>gt</op><value>100</value></leaf></node>
   <node op=""and""><leaf><attr type=""Demo.Order.Owner"" /><op>function</op><value>expr:CurrentUser.Id</value></leaf></node>
-  <node op=""and""><leaf><attr type=""Demo.Order.Area.Id"" isKey=""true"" /><op>in</op><value>#7</value></leaf></node>
+  <node op=""and""><leaf><attr type=""Demo.Order.Area.Id"" isKey=""true"" /><op>in</op><value>#7,$8,#expr:CurrentUser.AreaId</value></leaf></node>
 </node></node></root>";
 
         const string StatusRuleXml = @"<root type=""Demo.Order""><node><node type=""condition"">
@@ -58,9 +59,13 @@ namespace VALRELIO.Auth.Service.Tests
             Assert.Equal("open", Assert.Single(info.GetConditions("Status")).GetValue());
             AuthorizeCondition owner = Assert.Single(info.GetVariableConditions("Owner"));
             Assert.Equal("CurrentUser.Id", owner.GetConditionValue());
-            AuthorizeInstanceCondition area = Assert.Single(info.InstanceConditions);
-            Assert.Equal("001.007", area.FullCode);
-            Assert.Equal("GetTreeFilter('Demo.Area','.','7',3,'001.007')", area.GetConditionValue());
+            Assert.Equal(new[] { "GetTreeFilter('Demo.Area','.','7',3,'001.007')", "GetTreeFilter('Demo.Area','.','8',2,'001.008')",
+                "GetTreeFilterWithNestedFunction('Demo.Area','.',CurrentUser.AreaId,3,'')" }, info.InstanceConditions.Select(c => c.GetConditionValue()).ToArray());
+
+            TestData.Exec("UPDATE T_AUTH_OPT_RULE SET F_INHERIT = 0 WHERE F_OBJECT_TYPE = 1");
+            AuthorizeInfo userOnly = new AuthOptService("valrelio_org").GetUserAuthorizeInfo("3", OptPermissionTests.Function);
+            Assert.Null(userOnly.GetConditions("Status"));
+            Assert.NotNull(userOnly.GetConditions("Amount"));
 
 #pragma warning disable 618
             AuthorizeInfo items = new AuthOptService("valrelio_org").GetAuthItems("3", OptPermissionTests.Function);

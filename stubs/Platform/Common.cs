@@ -97,10 +97,13 @@ namespace VALRELIO.Runtime.Common.Logging
             public long BeginWriteTraceLog(LogLevel level, LogCallback callback)
             {
                 long tracking = Interlocked.Increment(ref lastTracking);
-                callback((format, args) => WriteTraceLog(level, "[" + tracking + "] " + string.Format(format, args)));
+                EndWriteTraceLog(tracking, level, callback);
                 return tracking;
             }
 
+            /// <summary>
+            /// Writes the callback's message under the tracking number, as BeginWriteTraceLog does.
+            /// </summary>
             public void EndWriteTraceLog(long tracking, LogLevel level, LogCallback callback)
             {
                 callback((format, args) => WriteTraceLog(level, "[" + tracking + "] " + string.Format(format, args)));

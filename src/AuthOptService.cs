@@ -243,6 +243,7 @@ namespace VALRELIO.Auth.Service
             foreach (string funcCode in functionCode)
             {               
                 AuthorizeInfo info = this.GetUserAuthorizeInfo(userId, funcCode);
+                if (info == null) continue;
                 if (infolist.ContainsKey(info.TypeName))
                 {
                     List<AuthorizeInfo> tmpinfolist = infolist[info.TypeName];

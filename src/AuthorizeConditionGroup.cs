@@ -317,6 +317,8 @@ namespace VALRELIO.Auth.Service
                 this._variableconditiondict = rg._variableconditiondict;
                 this._instancecondtions = rg._instancecondtions;
                 this._instanceCondtionDict = rg._instanceCondtionDict;
+                this._constantConditions = rg._constantConditions;
+                this._constantConditionDict = rg._constantConditionDict;
             }
         }
 
@@ -416,6 +418,15 @@ namespace VALRELIO.Auth.Service
                 }
             }
 
+            if (group._constantConditions != null || second._constantConditions != null)
+            {
+                if (group._constantConditions == null) group._constantConditions = second._constantConditions;
+                if (group._constantConditions != null && second._constantConditions != null)
+                {
+                    group._constantConditions = group._constantConditions.Concat(second._constantConditions).Distinct().ToList();
+                }
+            }
+
             if (group._conditiondict != null || second._conditiondict != null)
             {
                 if (group._conditiondict == null) group._conditiondict = second._conditiondict;
@@ -445,6 +456,16 @@ namespace VALRELIO.Auth.Service
                 if (group._instanceCondtionDict != null && second._instanceCondtionDict != null)
                 {
                     group._instanceCondtionDict = group._instanceCondtionDict.Concat(second._instanceCondtionDict).GroupBy(m => m.Key, m => m.Value)
+                        .ToDictionary(gp => gp.Key, gp => gp.SelectMany(m => m).Distinct().ToList());
+                }
+            }
+
+            if (group._constantConditionDict != null || second._constantConditionDict != null)
+            {
+                if (group._constantConditionDict == null) group._constantConditionDict = second._constantConditionDict;
+                if (group._constantConditionDict != null && second._constantConditionDict != null)
+                {
+                    group._constantConditionDict = group._constantConditionDict.Concat(second._constantConditionDict).GroupBy(m => m.Key, m => m.Value)
                         .ToDictionary(gp => gp.Key, gp => gp.SelectMany(m => m).Distinct().ToList());
                 }
             }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using VALRELIO.Auth.Core.Cache;
+using VALRELIO.Auth.Entity;
 using VALRELIO.Runtime.Common;
 using Xunit;
 
@@ -82,6 +83,32 @@ namespace VALRELIO.Auth.Service.Tests
             Assert.Equal(new[] { "Demo.Order", "Demo.Area" }, infos.Keys);
             Assert.Equal(AuthorizeDataState.Limited, infos["Demo.Order"].DataState);
             Assert.Equal(AuthorizeDataState.Unlimited, infos["Demo.Area"].DataState);
+        }
+
+        [Fact]
+        public void FunctionWithoutDataPermissionAddsNoGroup()
+        {
+            OptPermissionTests.Seed();
+            Dictionary<string, AuthorizeInfo> infos = new AuthOptService("valrelio_org").GetUserAuthorizeInfo("3", new[] { OptPermissionTests.Function, "Sales.Area.Edit" });
+
+            KeyValuePair<string, AuthorizeInfo> order = Assert.Single(infos);
+            Assert.Equal("Demo.Order", order.Key);
+            Assert.Equal(AuthorizeDataState.Unlimited, order.Value.DataState);
+        }
+
+        [Fact]
+        public void ConstantRulesOfDepartmentAndRoleGiveTheWidestRange()
+        {
+            OptPermissionTests.Seed();
+            string area = AuthCache.getFunctionInfo("Sales.Area.Edit").FunctionID;
+            TestData.Exec("INSERT INTO T_AUTH_OPT_RULE (F_OPT_ID, F_OBJECT_ID, F_OBJECT_TYPE, F_ALL, F_INHERIT, F_OPT_RULE) VALUES " +
+                "(" + area + ", 120, 0, 0, 0, '" + AuthorizeInfo.GetAuthorizeInfoJsonString("10", "5000", AuthConstantType.Number) + "'), " +
+                "(" + area + ", 200, 2, 0, 0, '" + AuthorizeInfo.GetAuthorizeInfoJsonString("5", "20000", AuthConstantType.Number) + "')");
+            AuthOptService service = new AuthOptService("valrelio_org");
+
+            Assert.True(service.GetUserOptPermission("3", "Sales.Area.Edit"));
+            AuthorizeConstantCondition range = service.GetUserAuthorizeInfo("3", "Sales.Area.Edit").ConstantCondition;
+            Assert.Equal(new[] { "5", "20000" }, new[] { range.minValue, range.maxValue });
         }
 
         [Fact]

@@ -15,12 +15,20 @@ namespace VALRELIO.Auth.Core.MetaConfig
         /// </summary>
         public static VALRELIOEntityPropertyInfo GetEntityPropertyInfo(string config, string typeName, string propertyName)
         {
-            IPropertyInfo property = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(typeName).FindProperty(propertyName);
+            IPersistentEntityInfo entity = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(typeName);
+            //恒量条件的类型(Number、DateTime、String)不是实体，按同名的普通属性给出
+            IPropertyInfo property = entity == null ? new ConstantPropertyInfo { Name = propertyName } : entity.FindProperty(propertyName);
             if (property.ReferenceEntityName != null)
             {
                 return new VALRELIOEntityPropertyInfo { PropertyInfoType = VALRELIOEntityPropertyInfoType.SingleAssoDataCollection, PropertyInfoFullName = property.ReferenceEntityName };
             }
             return new VALRELIOEntityPropertyInfo { PropertyInfoType = VALRELIOEntityPropertyInfoType.Property, PropertyInfos = property };
+        }
+
+        private class ConstantPropertyInfo : IPropertyInfo
+        {
+            public string Name { get; set; }
+            public string ReferenceEntityName { get { return null; } }
         }
     }
 }

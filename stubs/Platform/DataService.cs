@@ -80,7 +80,7 @@ namespace VALRELIO.Runtime.DataService
             sql = Regex.Replace(sql, @"\bdbo\.", "", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bEND\s*;", "END IF;", RegexOptions.IgnoreCase);
             sql = sql.TrimEnd();
-            return "BEGIN NOT ATOMIC\n" + sql + (sql.EndsWith(";") ? "" : ";") + "\nEND";
+            return "BEGIN NOT ATOMIC\n" + sql + (sql.Length == 0 || sql.EndsWith(";") ? "" : ";") + "\nEND";
         }
     }
 }

@@ -317,8 +317,6 @@ namespace VALRELIO.Auth.Service
                 this._variableconditiondict = rg._variableconditiondict;
                 this._instancecondtions = rg._instancecondtions;
                 this._instanceCondtionDict = rg._instanceCondtionDict;
-                this._constantConditions = rg._constantConditions;
-                this._constantConditionDict = rg._constantConditionDict;
             }
         }
 

@@ -192,7 +192,7 @@ namespace VALRELIO.Auth.Service
 			                            end AS F_OPT_RULE,
                                         {4} as F_LABEL,res.F_RESOURCE_ID 
                                         from dbo.T_AUTH_RESOURCE_RULE res
-                                        where res.F_LABEL=0 and res.F_RESOURCE_ID=0 and {6};
+                                        where res.F_LABEL={4} and res.F_RESOURCE_ID={5} and {6};
                                     else
                                         select 'res' as opttype,null as F_OPT_ID,res.F_OBJECT_ID,res.F_OBJECT_TYPE,res.F_INHERIT,res.F_ALL,res.F_IS_SUSPEND,
 			                            case when res.F_TEMPLATE_ID is null then

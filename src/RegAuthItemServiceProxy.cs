@@ -104,10 +104,9 @@ namespace VALRELIO.Auth.Service
                 {
                     List<FunctionInfo> lstInfo=dict[info.DataItem.FullCode];
                     lstInfo.Add(info);
-                    // Example: two items with full code "A" whose DataItem.ModuleCode values are
-                    // "M1" and "M2" both get ModuleCodes {"M1","M2"}; the first entry of a group
-                    // is seeded from info.ModuleCode, but merging reads DataItem.ModuleCode.
-                    string[] strModuleCodes = lstInfo.Select(fun => fun.DataItem.ModuleCode).Distinct().ToArray();
+                    // Example: two items with full code "A" of the modules "M1" and "M2" both get
+                    // ModuleCodes {"M1","M2"}.
+                    string[] strModuleCodes = lstInfo.Select(fun => fun.ModuleCode).Distinct().ToArray();
 
                     foreach (var fun in lstInfo)
                     {
@@ -177,7 +176,7 @@ SET @FUNCTION_MAX_ID={1};
 SET @RES_MOD_REL_MAX_ID = {1};
 DELETE T_AUTH_RES_MODULE_REL WHERE F_DATARESOURCE_ID>={1} AND F_DATARESOURCE_ID<={2};
 --删除掉功能ID或者组ID介于MinID和MaxID之间的所有DETAIL
-DELETE T_AUTH_OPT_RULE_DETAIL WHERE F_OPT_RULE_ID in (SELECT F_RULE_ID FROM T_AUTH_OPT_RULE WHERE F_OPT_ID>={1} and F_OPT_ID<={2}) OR F_OPT_RULE_ID in (SELECT F_ID FROM T_AUTH_FNGROUP WHERE F_ID>={1} and F_ID<={2});
+DELETE T_AUTH_OPT_RULE_DETAIL WHERE F_OPT_RULE_ID in (SELECT F_RULE_ID FROM T_AUTH_OPT_RULE WHERE F_OPT_ID>={1} and F_OPT_ID<={2}) OR F_OPT_RULE_ID in (SELECT F_RULE_ID FROM T_AUTH_OPT_RULE WHERE F_FN_GROUP_ID>={1} and F_FN_GROUP_ID<={2});
 --删除掉功能ID或者组ID介于MinID和MaxID之间的所有OPTRULE
 DELETE T_AUTH_OPT_RULE WHERE (F_OPT_ID>={1} and F_OPT_ID<={2}) OR (F_FN_GROUP_ID>={1} AND F_FN_GROUP_ID<={2});
 --删除功能ID介于MinID和MaxID之间的所有功能
@@ -215,9 +214,8 @@ UPDATE VALRELIO_SEQUENCE SET VALUE = @RESOURCE_CURRENT_VALUE + @RESOURCE_INSERT_
 SELECT @FUNCTION_CURRENT_VALUE = ISNULL(VALUE, 0) FROM VALRELIO_SEQUENCE WHERE NAME = 'VALRELIO.Auth.Biz.Functions.FunctionId';
 UPDATE VALRELIO_SEQUENCE SET VALUE = @FUNCTION_CURRENT_VALUE + @FUNCTION_INSERT_NUM WHERE NAME = 'VALRELIO.Auth.Biz.Functions.FunctionId';";
 
-            // The sequence update text is formatted here but never appended to the returned
-            // builder.
             formatSeq = string.Format(formatSeq, DateTime.Now);
+            sql.Append(formatSeq);
             #endregion
             
             return sql;
@@ -279,9 +277,9 @@ SET @HASUPDATE=0;
                 // updated or inserted by this script, are removed along with their rules and rule
                 // details.
                 format = @"
-                                           DELETE T_AUTH_OPT_RULE_DETAIL WHERE F_OPT_RULE_ID IN (SELECT F_RULE_ID FROM  T_AUTH_OPT_RULE WHERE F_OPT_ID IN (SELECT F_FUNCTION_ID FROM T_AUTH_FUNCTIONS WHERE  F_MODULE_CODE='{0}' AND CHARINDEX(CONCAT(TO_CHAR(F_FUNCTION_ID),','),@UPDATE_INDEXS)=0));
-                                           DELETE T_AUTH_OPT_RULE WHERE F_OPT_ID IN (SELECT F_FUNCTION_ID FROM T_AUTH_FUNCTIONS WHERE  F_MODULE_CODE='{0}' AND CHARINDEX(CONCAT(TO_CHAR(F_FUNCTION_ID),','),@UPDATE_INDEXS)=0);
-                                           DELETE  T_AUTH_FUNCTIONS WHERE  F_MODULE_CODE='{0}' AND CHARINDEX(CONCAT(TO_CHAR(F_FUNCTION_ID),','),@UPDATE_INDEXS)=0;";
+                                           DELETE T_AUTH_OPT_RULE_DETAIL WHERE F_OPT_RULE_ID IN (SELECT F_RULE_ID FROM  T_AUTH_OPT_RULE WHERE F_OPT_ID IN (SELECT F_FUNCTION_ID FROM T_AUTH_FUNCTIONS WHERE  F_MODULE_CODE='{0}' AND CHARINDEX(CONCAT(',',TO_CHAR(F_FUNCTION_ID),','),CONCAT(',',@UPDATE_INDEXS))=0));
+                                           DELETE T_AUTH_OPT_RULE WHERE F_OPT_ID IN (SELECT F_FUNCTION_ID FROM T_AUTH_FUNCTIONS WHERE  F_MODULE_CODE='{0}' AND CHARINDEX(CONCAT(',',TO_CHAR(F_FUNCTION_ID),','),CONCAT(',',@UPDATE_INDEXS))=0);
+                                           DELETE  T_AUTH_FUNCTIONS WHERE  F_MODULE_CODE='{0}' AND CHARINDEX(CONCAT(',',TO_CHAR(F_FUNCTION_ID),','),CONCAT(',',@UPDATE_INDEXS))=0;";
                 format = string.Format(format, SqlText(infos[0].ModuleCode));
                 sql.Append(format);
             }
@@ -299,6 +297,7 @@ SET @HASUPDATE=0;
         {
             StringBuilder sql = new StringBuilder();
             #region 功能组
+            sql.Append("SET @GROUP_MAX_ID=null; \n");
             if (info.FnGroup != null)
             {
                 // An existing group with the same code is reused and renamed; otherwise it gets

@@ -42,7 +42,9 @@ namespace VALRELIO.Auth.Service.Tests
         public void RegistrationScriptRegistersUpdatesAndUnpublishes()
         {
             FunctionInfo[] infos = TwoItems();
+            TestData.Exec("INSERT INTO T_AUTH_FUNCTIONS (F_FUNCTION_ID, F_FULL_CODE, F_MODULE_CODE) VALUES (2, 'Sales.Old', 'Sales'), (11, 'Other.Item', 'Other')");
             Run(RegAuthItemServiceProxy.GetRegFunctionScript(infos).ToString());
+            Assert.Equal(0L, TestData.Scalar("SELECT COUNT(*) FROM T_AUTH_FUNCTIONS WHERE F_FUNCTION_ID = 2"));
 
             FunctionInfo plain = AuthCache.getFunctionInfo("Sales.Order.View");
             Assert.Equal("Sales.Order.View name", plain.DisplayName);
@@ -66,8 +68,9 @@ namespace VALRELIO.Auth.Service.Tests
 
             infos[0].DisplayName = "Orders";
             infos[0].DataItem.Name = "Order rows";
-            Run(RegAuthItemServiceProxy.GetRegFunctionScript(infos).ToString());
-            Assert.Equal(2L, TestData.Scalar("SELECT COUNT(*) FROM T_AUTH_FUNCTIONS"));
+            Run(RegAuthItemServiceProxy.GetRegFunctionScript(new[] { infos[1], infos[0] }).ToString());
+            Assert.Equal(2L, TestData.Scalar("SELECT COUNT(*) FROM T_AUTH_FUNCTIONS WHERE F_MODULE_CODE = 'Sales'"));
+            Assert.Equal("", AuthCache.getFunctionInfo("Sales.Order.View").FnGroup.Id);
             Assert.Equal(2L, TestData.Scalar("SELECT COUNT(*) FROM T_AUTH_RESOURCE"));
             Assert.Equal(plain.FunctionID, AuthCache.getFunctionInfo("Sales.Order.View").FunctionID);
             Assert.Equal("Orders", AuthCache.getFunctionInfo("Sales.Order.View").DisplayName);
@@ -86,7 +89,9 @@ namespace VALRELIO.Auth.Service.Tests
             infos[1].ModuleCode = infos[1].DataItem.ModuleCode = "Stock";
             RegAuthItemServiceProxy.SetAuthDataItemModuleCodes(infos);
             Run(RegAuthItemServiceProxy.GetRegFunctionScript(infos, 1000, 1010).ToString());
+            TestData.Exec("INSERT INTO T_AUTH_OPT_RULE (F_RULE_ID, F_OPT_ID, F_FN_GROUP_ID) VALUES (1, NULL, 1000), (1000, 5, NULL); INSERT INTO T_AUTH_OPT_RULE_DETAIL VALUES (1), (1000)");
             Run(RegAuthItemServiceProxy.GetRegFunctionScript(infos, 1000, 1010).ToString());
+            Assert.Equal(1000L, TestData.Scalar("SELECT F_OPT_RULE_ID FROM T_AUTH_OPT_RULE_DETAIL"));
 
             FunctionInfo plain = AuthCache.getFunctionInfo("Sales.Order.View");
             FunctionInfo grouped = AuthCache.getFunctionInfo("Sales.Area.Edit");
@@ -152,6 +157,13 @@ namespace VALRELIO.Auth.Service.Tests
                 Assert.Equal("body", rule.OptRuleXml);
                 Assert.True(rule.Extend);
                 Assert.Contains("10|0|" + area.DataItem.Id + "|3|1", byType.Keys);
+            }
+            TestData.Exec("INSERT INTO T_AUTH_RESOURCE_RULE (F_OBJECT_ID, F_OBJECT_TYPE, F_LABEL, F_RESOURCE_ID, F_RES_RULE) VALUES (20, 2, 6, " + area.DataItem.Id + ", 'own label')");
+            using (AuthOptRuleService service = new AuthOptRuleService("valrelio_org", area, Subjects()))
+            {
+                OptRuleInfo rule = Assert.Single(service.GetOptRuleDict(out byType).Values);
+                Assert.Equal("20", rule.ObjectId);
+                Assert.Equal("own label", rule.OptRuleXml);
             }
         }
     }

@@ -98,6 +98,7 @@ namespace VALRELIO.Auth.Service.Tests
         public void ItemsOfOneDataItemShareTheirModuleCodes()
         {
             FunctionInfo[] infos = { TestData.Function("M1.A", "M1", "Demo.A"), TestData.Function("M2.A", "M2", "Demo.A"), TestData.Function("M2.B", "M2", "Demo.B") };
+            infos[1].DataItem.ModuleCode = "M1";
 
             RegAuthItemServiceProxy.SetAuthDataItemModuleCodes(infos);
 

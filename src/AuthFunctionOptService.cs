@@ -332,7 +332,8 @@ namespace VALRELIO.Auth.Service
 
         /// <summary>
         /// User "0" gets an empty relation record with no organisation lookup. Otherwise the
-        /// session context is tried first, then the cache, then the data service.
+        /// session context's record is tried first when it is this user's, then the cache, then
+        /// the data service.
         /// </summary>
         internal static UserRelationInfo getUserRelInfo(string userid) {
             #region 调试代码
@@ -351,11 +352,10 @@ namespace VALRELIO.Auth.Service
             // A single static lock serialises all user lookups in the process.
             lock (userInfoLock)
             {
-                if (DataContextManager.SessionContext != null && ((DataContextDictionary)DataContextManager.SessionContext).GetValue(new string[] { "OrgContext", "OrgInfo" }) != null)
+                if (DataContextManager.SessionContext != null && ((DataContextDictionary)DataContextManager.SessionContext).GetValue(new string[] { "OrgContext", "OrgInfo" }) != null
+                    && userid.Equals((((DataContextDictionary)DataContextManager.SessionContext).GetValue(new string[] { "OrgContext", "OrgInfo" }) as UserRelationInfo).UserID))
                 {
                     userrelinfo = ((DataContextDictionary)DataContextManager.SessionContext).GetValue(new string[] { "OrgContext", "OrgInfo" }) as UserRelationInfo;
-                    // The session object gets this user id written onto it, so it is changed in
-                    // place.
                     userrelinfo.UserID = userid;
                     #region 调试代码
                     logger.EndWriteTraceLog(key, LogLevel.Trace, m => m("获取人员信息结束。耗时:{0}", DateTime.Now - begintime));

@@ -168,7 +168,7 @@ namespace VALRELIO.Auth.Service
                 bool isRoleGroupDisconnectd=false;
                 if (authItemsDict[chain].InheritanceLinkDisconnected == false)
                 {
-                    isRoleGroupDisconnectd = true;
+                    isRoleGroupDisconnectd = false;
                 }
                 //如果 最后一个断开项是 继承项
                 else if(authItemsDict[chain].InheritanceLinkDisconnectItem is AuthInheritanceItems)
@@ -191,7 +191,7 @@ namespace VALRELIO.Auth.Service
                 isdisconnect |= isRoleGroupDisconnectd;
 
             }
-            return !isdisconnect;
+            return isdisconnect;
         }
 
         /// <summary>

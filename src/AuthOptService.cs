@@ -171,7 +171,7 @@ namespace VALRELIO.Auth.Service
                 return new AuthorizeInfo(null) { allaccept = true, dataState = AuthorizeDataState.Unlimited, permission = true };
             }
             
-           string authKey = userinfo.UserID + "|" + functionCode;
+           string authKey = userinfo.UserID + "|" + functionCode + "|" + (getCondtionValue == null ? "" : getCondtionValue.Method.Name);
             if (optauthCach.ContainsKey(authKey))
             {
                 return optauthCach[authKey];
@@ -219,7 +219,7 @@ namespace VALRELIO.Auth.Service
         private bool hasAdminModule(string[] moduleCodes,string functionCode) {
             foreach (string moduleCode in moduleCodes) {
                 string strcheck = moduleCode + ".";
-                if (functionCode.IndexOf(strcheck) >= 0) {
+                if (functionCode.StartsWith(strcheck)) {
                     return true;
                 }
             }

@@ -68,8 +68,10 @@ namespace VALRELIO.Auth.Service.Tests
             Assert.Null(userOnly.GetConditions("Status"));
             Assert.NotNull(userOnly.GetConditions("Amount"));
 
+            AuthOptService service = new AuthOptService("valrelio_org");
+            service.GetUserAuthorizeInfo("3", OptPermissionTests.Function);
 #pragma warning disable 618
-            AuthorizeInfo items = new AuthOptService("valrelio_org").GetAuthItems("3", OptPermissionTests.Function);
+            AuthorizeInfo items = service.GetAuthItems("3", OptPermissionTests.Function);
 #pragma warning restore 618
             Assert.Equal("expr:CurrentUser.Id", Assert.Single(items.GetVariableConditions("Owner")).GetConditionValue());
         }
@@ -109,6 +111,21 @@ namespace VALRELIO.Auth.Service.Tests
             Assert.True(service.GetUserOptPermission("3", "Sales.Area.Edit"));
             AuthorizeConstantCondition range = service.GetUserAuthorizeInfo("3", "Sales.Area.Edit").ConstantCondition;
             Assert.Equal(new[] { "5", "20000" }, new[] { range.minValue, range.maxValue });
+        }
+
+        [Fact]
+        public void DepartmentRuleUnderANonExtendingParentRuleIsRefused()
+        {
+            OptPermissionTests.Seed();
+            string area = AuthCache.getFunctionInfo("Sales.Area.Edit").FunctionID;
+            TestData.Exec("INSERT INTO T_ORG_USER_REL (F_USER_ID, F_OBJECT_TYPE, F_OBJECT_ID, F_IS_PRIMARY) VALUES (9, 0, 110, 1), (9, 0, 112, 0)");
+            TestData.Exec("INSERT INTO T_AUTH_OPT_RULE (F_OPT_ID, F_OBJECT_ID, F_OBJECT_TYPE, F_ALL, F_INHERIT, F_OPT_RULE) VALUES " +
+                "(" + area + ", 110, 0, 0, 0, '" + AuthorizeInfo.GetAuthorizeInfoJsonString(StatusRuleXml) + "'), (" + area + ", 112, 0, 1, 0, NULL)");
+
+            AuthorizeInfo info = new AuthOptService("valrelio_org").GetUserAuthorizeInfo("9", "Sales.Area.Edit");
+
+            Assert.Equal(AuthorizeDataState.Limited, info.DataState);
+            Assert.Equal("open", Assert.Single(info.GetConditions("Status")).GetValue());
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using VALRELIO.Auth.Core.Cache;
 using VALRELIO.Org.DataService;
+using VALRELIO.Org.DataService.Entities;
 using VALRELIO.Runtime.Common.Context;
 using Xunit;
 
@@ -52,6 +53,8 @@ namespace VALRELIO.Auth.Service.Tests
             Assert.True(May("2"), "post rule");
             Assert.True(May("3"), "role rule");
             Assert.True(May("8"), "admin module");
+            RegistrationScriptTests.Run(RegAuthItemServiceProxy.GetRegFunctionScript(new[] { TestData.Function("Stock.Sales.List", "Stock", "Demo.List") }).ToString());
+            Assert.False(May("8", "Stock.Sales.List"), "admin module named inside another code");
             Assert.True(May("0"), "administrator");
             Assert.False(May("6"), "no rule");
             Assert.False(May("7"), "suspended rule");
@@ -84,10 +87,12 @@ namespace VALRELIO.Auth.Service.Tests
             DataContextManager.SessionContext = session;
             try
             {
-                AuthorizeInfo info = new AuthOptService("valrelio_org").GetUserAuthorizeInfo("42", Function);
+                AuthorizeInfo info = new AuthOptService("valrelio_org").GetUserAuthorizeInfo("1", Function);
 
                 Assert.True(info.Permission);
-                Assert.Same(info, session.GetValue("42|" + Function));
+                Assert.Same(info, session.GetValue("1|" + Function));
+                Assert.False(May("6"), "another user keeps his own relations");
+                Assert.Equal("1", ((UserRelationInfo)session.GetValue(new[] { "OrgContext", "OrgInfo" })).UserID);
             }
             finally
             {

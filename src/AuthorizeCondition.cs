@@ -140,6 +140,11 @@ namespace VALRELIO.Auth.Service
 
         void IAuthRelationAble.NextConcat(IAuthRelationAble relation)
         {
+            if (next != null)
+            {
+                ((IAuthRelationAble)next).SetPrevious(relation);
+                relation.SetNext((IAuthRelationAble)next);
+            }
             next = relation;
             relation.SetPrevious(this);
         }

@@ -202,10 +202,15 @@ namespace VALRELIO.Auth.Service
 
         /// <summary>
         /// Links both directions: this element points to the relation, and the relation points
-        /// back.
+        /// back; an element that followed this one moves behind the relation.
         /// </summary>
         void IAuthRelationAble.NextConcat(IAuthRelationAble relation)
         {
+            if (next != null)
+            {
+                ((IAuthRelationAble)next).SetPrevious(relation);
+                relation.SetNext((IAuthRelationAble)next);
+            }
             next = relation;
             relation.SetPrevious(this);
         }
@@ -228,7 +233,7 @@ namespace VALRELIO.Auth.Service
             op.Value = AuthorizeUtil.GetRelationStr(this.op);
             if (!this.IsFirstCondition)
                 node.Attributes.Append(op);
-            foreach (IAuthRelation ar in Conditions)
+            foreach (IAuthRelation ar in Conditions ?? new IAuthRelation[0])
             {
                 if (ar is IAuthRelationAble)
                     node.AppendChild(((IAuthRelationAble)ar).GetXML());

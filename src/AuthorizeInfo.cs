@@ -24,7 +24,8 @@ namespace VALRELIO.Auth.Service
         internal AuthorizeDataState dataState = AuthorizeDataState.Unlimited;
         private AuthorizeConstantCondition constantCondition = null;
         //承载的此条授权规则定义的所有的恒量条件
-        private static XmlDocument dom = new XmlDocument();
+        [ThreadStatic]
+        private static XmlDocument dom;
         //单例的解析XML的DOM对象  为什么要单例呢  因为解析XML的时候会产生垃圾
 
         //此字典用来保存授权信息中属性参照的条件组
@@ -100,15 +101,16 @@ namespace VALRELIO.Auth.Service
         }
         internal XmlNode getNewNode(string name)
         {
-            // Every new node or attribute reloads the one shared static document from the root
-            // string. Nodes created before a later reload belong to the earlier document state,
-            // and concurrent callers share this one document.
+            // Every new node or attribute reloads the thread's one document from the root
+            // string. Nodes created before a later reload belong to the earlier document state.
+            if (dom == null) dom = new XmlDocument();
             dom.LoadXml(xmlDomStr);
             return dom.CreateElement(name);
         }
 
         internal XmlAttribute getNewAttribute(string name)
         {
+            if (dom == null) dom = new XmlDocument();
             dom.LoadXml(xmlDomStr);
             return dom.CreateAttribute(name);
         }
@@ -149,12 +151,12 @@ namespace VALRELIO.Auth.Service
             {
                 if (constantCondition == null)
                 {
-                    // The first constant condition is reused as the combined one and its bounds
-                    // are overwritten, so the widest max and smallest min of all constant
-                    // conditions end up on that shared object. The result is cached, and later
-                    // changes to the list are not seen. It requires conditions to be set and to
-                    // hold at least one constant condition.
-                    constantCondition = constantConditions[0];
+                    // A new condition of the first one's type takes the widest max and smallest
+                    // min of all constant conditions. The result is cached, and later changes to
+                    // the list are not seen. It requires conditions to be set and to hold at
+                    // least one constant condition.
+                    constantCondition = new AuthorizeConstantCondition();
+                    constantCondition.ConstantConditionType = constantConditions[0].ConstantConditionType;
                     constantCondition.maxValue = this.constantConditions.OrderByDescending(
                         m => Utils.Convert(m.maxValue, m.ConstantConditionType)).ToArray()[0].maxValue;
                     constantCondition.minValue = this.constantConditions.OrderBy(
@@ -196,9 +198,9 @@ namespace VALRELIO.Auth.Service
         /// <returns>授权条件数组</returns>
         public AuthorizeCondition[] GetConditions(string operater)
         {
-            // It requires conditions to be non-null. An operation with no entry gives null, not an
-            // empty array.
-            if (ConditionDict.ContainsKey(operater))
+            // An operation with no entry, or a rule without conditions, gives null, not an empty
+            // array.
+            if (conditions != null && ConditionDict != null && ConditionDict.ContainsKey(operater))
                 return ConditionDict[operater].ToArray();
             return null;
         }
@@ -209,7 +211,7 @@ namespace VALRELIO.Auth.Service
         /// <returns>授权条件数组</returns>
         public AuthorizeCondition[] GetVariableConditions(string operater)
         {
-            if (VariableConditionDict != null && VariableConditionDict.ContainsKey(operater))
+            if (conditions != null && VariableConditionDict != null && VariableConditionDict.ContainsKey(operater))
                 return VariableConditionDict[operater].ToArray();
             return null;
         }
@@ -270,13 +272,14 @@ namespace VALRELIO.Auth.Service
         /// <returns></returns>
         public string GetXml()
         {
-            // It requires conditions and visablepropertys to be set. An empty visible list makes
-            // the Substring call fail with a length of -1.
+            // It requires conditions to be set. Without visible properties no visiblemeta node
+            // is written.
             XmlNode conditionsNode = ((IAuthRelationAble)conditions).GetXML();
             XmlAttribute typeAtt = getNewAttribute("type");
             typeAtt.Value = "condition";
             conditionsNode.Attributes.Append(typeAtt);
             dom.SelectSingleNode("root").AppendChild(conditionsNode);
+            if (visablepropertys == null || visablepropertys.Count == 0) return dom.OuterXml;
             string metaxml = "";
             foreach (string meta in visablepropertys)
             {
@@ -416,6 +419,7 @@ namespace VALRELIO.Auth.Service
                         rootgp.Concat(lastinfo.conditions);
                 }
             }
+            newinfo.visablepropertys = lastinfo.visablepropertys;
             return newinfo;
         }
 

@@ -65,11 +65,11 @@ namespace VALRELIO.Auth.Service
             group.op = (AuthConditionRelation)int.Parse(listDict["Relation"].ToString());
             if (listDict.ContainsKey("ReferencePropertyFullName"))
             {
-                group.referencePropertyFullName = listDict["ReferencePropertyFullName"].ToString();
+                group.referencePropertyFullName = (listDict["ReferencePropertyFullName"] != null) ? listDict["ReferencePropertyFullName"].ToString() : null;
             }
             if (listDict.ContainsKey("ReferencePropertyName"))
             {
-                group.referencePropertyName = listDict["ReferencePropertyName"].ToString();
+                group.referencePropertyName = (listDict["ReferencePropertyName"] != null) ? listDict["ReferencePropertyName"].ToString() : null;
             }
 
             // Child items are added in array order, so the JSON order decides the previous and

@@ -42,6 +42,22 @@ namespace VALRELIO.Auth.Service.Tests
             Assert.Contains(@"<attr type=""Code"" /><op>=</op><value>001</value>", xml);
             Assert.Contains(@"<node op=""and""><leaf><attr type=""Parent"" /><op>in</op><value>5</value>", xml);
             Assert.Contains(@"<node type=""visiblemeta""><leaf><value>Code,Name</value>", xml);
+
+            string[] parallel = new string[8];
+            System.Threading.Tasks.Parallel.For(0, parallel.Length, n =>
+            {
+                for (int run = 0; run < 50 && parallel[n] == null; run++)
+                    if (new AuthorizeInfo(DeptRuleXml).GetXml() != xml) parallel[n] = "differs";
+            });
+            Assert.All(parallel, Assert.Null);
+
+            string nested = DeptRuleXml.Replace(@"<node op=""and""><leaf>", @"<node op=""and""><node><leaf>").Replace("$7</value></leaf></node>", "$7</value></leaf></node></node>");
+            AuthorizeInfo grouped = JsonSerializer.ToObject(new AuthorizeInfo(), AuthorizeInfo.GetAuthorizeInfoJsonString(nested));
+            Assert.True(grouped.Conditions.Conditions[1].IsGroup);
+            Assert.Equal(new[] { "Code", "Parent" }, grouped.Operators);
+
+            string empty = @"<root type=""Org.Dept""><node><node type=""condition""><none /></node></node></root>";
+            Assert.Equal(@"<root type=""Org.Dept""><node type=""condition"" /></root>", new AuthorizeInfo(empty).GetXml());
         }
     
         [Fact]
@@ -51,6 +67,7 @@ namespace VALRELIO.Auth.Service.Tests
 
             Assert.True(info.AllAccept);
             Assert.Equal(AuthorizeDataState.Unlimited, info.DataState);
+            Assert.Null(info.GetConditions("Code"));
         }
 
         [Fact]
@@ -74,10 +91,11 @@ namespace VALRELIO.Auth.Service.Tests
         public void ConcatUnitesConditionsUnlessOneAcceptsAll()
         {
             AuthorizeInfo dept = new AuthorizeInfo(DeptRuleXml);
-            AuthorizeInfo user = new AuthorizeInfo(DeptRuleXml.Replace("Org.Dept.Code", "Org.Dept.Name"));
+            AuthorizeInfo user = new AuthorizeInfo(DeptRuleXml.Replace("Org.Dept.Code", "Org.Dept.Name").Replace("Code,Name", "Code,Title"));
 
             AuthorizeInfo united = AuthorizeInfo.Concat(new[] { dept, user });
             Assert.Equal(new[] { "Code", "Parent", "Name" }, united.Operators);
+            Assert.Equal(new[] { "Code", "Name", "Title" }, united.VisablePropertys);
             Assert.Equal(AuthorizeDataState.Limited, united.DataState);
 
             AuthorizeInfo all = AuthorizeInfo.Concat(new[] { new AuthorizeInfo(DeptRuleXml), new AuthorizeInfo("<root>*<root>") });

@@ -352,11 +352,10 @@ namespace VALRELIO.Auth.Service
             // A single static lock serialises all user lookups in the process.
             lock (userInfoLock)
             {
-                if (DataContextManager.SessionContext != null && ((DataContextDictionary)DataContextManager.SessionContext).GetValue(new string[] { "OrgContext", "OrgInfo" }) != null
-                    && userid.Equals((((DataContextDictionary)DataContextManager.SessionContext).GetValue(new string[] { "OrgContext", "OrgInfo" }) as UserRelationInfo).UserID))
-                {
+                if (DataContextManager.SessionContext != null)
                     userrelinfo = ((DataContextDictionary)DataContextManager.SessionContext).GetValue(new string[] { "OrgContext", "OrgInfo" }) as UserRelationInfo;
-                    userrelinfo.UserID = userid;
+                if (userrelinfo != null && userid.Equals(userrelinfo.UserID))
+                {
                     #region 调试代码
                     logger.EndWriteTraceLog(key, LogLevel.Trace, m => m("获取人员信息结束。耗时:{0}", DateTime.Now - begintime));
                     #endregion

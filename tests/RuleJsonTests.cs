@@ -43,13 +43,13 @@ namespace VALRELIO.Auth.Service.Tests
             Assert.Contains(@"<node op=""and""><leaf><attr type=""Parent"" /><op>in</op><value>5</value>", xml);
             Assert.Contains(@"<node type=""visiblemeta""><leaf><value>Code,Name</value>", xml);
 
-            string[] parallel = new string[8];
-            System.Threading.Tasks.Parallel.For(0, parallel.Length, n =>
+            bool[] differs = new bool[8];
+            System.Threading.Tasks.Parallel.For(0, differs.Length, n =>
             {
-                for (int run = 0; run < 50 && parallel[n] == null; run++)
-                    if (new AuthorizeInfo(DeptRuleXml).GetXml() != xml) parallel[n] = "differs";
+                for (int run = 0; run < 50 && !differs[n]; run++)
+                    differs[n] = new AuthorizeInfo(DeptRuleXml).GetXml() != xml;
             });
-            Assert.All(parallel, Assert.Null);
+            Assert.DoesNotContain(true, differs);
 
             string nested = DeptRuleXml.Replace(@"<node op=""and""><leaf>", @"<node op=""and""><node><leaf>").Replace("$7</value></leaf></node>", "$7</value></leaf></node></node>");
             AuthorizeInfo grouped = JsonSerializer.ToObject(new AuthorizeInfo(), AuthorizeInfo.GetAuthorizeInfoJsonString(nested));
